@@ -57,6 +57,11 @@ public partial class HealthDataManager
         __construct(selected_institution: selected_institution);
     }
 
+    protected HealthDataManager(Context/*!*/ctx, Pchp.Core.DummyFieldsOnlyCtor _)
+    {
+        @__ctx = ctx;
+    }
+
     public PhpValue __construct(PhpValue selected_institution)
     {
         PhpValue fhir_qr_config = (PhpValue)@__ctx.Globals.EnsureItemAlias((new Pchp.Core.IntStringKey ("fhir_qr_config")));

@@ -20,6 +20,10 @@ public partial class HealthDataQrCode
     public HealthDataQrCode()
         : this(ContextExtensions.CurrentContext)
     { }
+    public HealthDataQrCode(Context ctx)
+    {
+        this.ctx = ctx;
+    }
 
     private string _getBase10format(PhpValue id)
     {

@@ -31,6 +31,10 @@ public partial class HealthDataToken
     {
         this.__construct();
     }
+    protected HealthDataToken(Context ctx, DummyFieldsOnlyCtor _)
+    {
+        this.ctx = ctx;
+    }
     public PhpValue __construct()
     {
         ctx.ExpectTypeDeclared<HealthDataQrCode>();
