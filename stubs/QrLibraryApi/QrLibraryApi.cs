@@ -9,9 +9,7 @@ public static class QrLibraryApi
 
     public static WebApplication Create(string url)
     {
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        var app = builder.Build();
+        var app = WebApplication.CreateSlimBuilder().Build();
         app.Urls.Add(url);
         var privateKeys = new ConcurrentDictionary<string, string>();
         var keyPairs = new ConcurrentDictionary<string, string[]>();

@@ -27,6 +27,13 @@ public class ManagerTests : IDisposable
 
     static string Error(Action job) => Assert.ThrowsAny<SplException>(job).getMessage();
 
+    static void AssertPair(PhpValue keys)
+    {
+        using var rsa = RSA.Create();
+        rsa.ImportFromPem(Item(keys, "private_key"));
+        Assert.Equal(Item(keys, "public_key").Trim(), rsa.ExportSubjectPublicKeyInfoPem());
+    }
+
     public void Dispose() => Directory.Delete(root, true);
 
     [Fact]
@@ -44,9 +51,7 @@ public class ManagerTests : IDisposable
         var folder = $"{root}/src/test_jws/2/";
         Assert.Equal(Item(keys, "private_key"), File.ReadAllText(folder + "test-private-key.pem"));
         Assert.Equal(Item(keys, "public_key"), File.ReadAllText(folder + "test-public-key.pem"));
-        using var rsa = RSA.Create();
-        rsa.ImportFromPem(Item(keys, "private_key"));
-        Assert.Equal(Item(keys, "public_key").Trim(), rsa.ExportSubjectPublicKeyInfoPem());
+        AssertPair(keys);
     }
 
     [Fact]
@@ -71,9 +76,7 @@ public class ManagerTests : IDisposable
         Assert.Equal("Error Saving Encryption Key Pair", Error(() => manager.createEncKeyPair(patient)));
         Assert.Equal(0, Manager(1L).getEncKeyPair(patient).ToArray().Count);
         var pair = manager.getEncKeyPair(patient);
-        using var rsa = RSA.Create();
-        rsa.ImportFromPem(Item(pair, "private_key"));
-        Assert.Equal(Item(pair, "public_key").Trim(), rsa.ExportSubjectPublicKeyInfoPem());
+        AssertPair(pair);
         manager.deleteEncKeyPair(patient);
         Assert.Equal(0, manager.getEncKeyPair(patient).ToArray().Count);
         Assert.Equal("Row not found", Error(() => manager.deleteEncKeyPair(patient)));
@@ -95,6 +98,7 @@ public class ManagerTests : IDisposable
     {
         var manager = Manager(1L);
         var pem = Item(manager.simulateJWSKeys(), "private_key");
+        using (var rsa = RSA.Create(2048)) manager.setSigPrivateKey("Ab-_09" + patient, rsa.ExportRSAPrivateKeyPem());
         Assert.All(new PhpValue[] { "", "a b", "a/b", "kid=", PhpValue.Null }, kid => Assert.Equal("Invalid kid argument", Error(() => manager.setSigPrivateKey(kid, pem))));
         Assert.All(new PhpValue[] { "", "not a pem", Item(manager.simulateJWSKeys(), "public_key"), pem.Replace("-----END PRIVATE", "-----END RSA PRIVATE") },
             bad => Assert.Equal("Invalid private pem argument", Error(() => manager.setSigPrivateKey("kid", bad))));
