@@ -239,7 +239,6 @@ namespace Pchp.Core
         public static implicit operator PhpNumber(long l) => new(l);
         public static explicit operator PhpNumber(double d) => new(d);
         public static explicit operator long(PhpNumber n) => n.Long;
-        public static explicit operator double(PhpNumber n) => n.Double;
         public static explicit operator PhpValue(PhpNumber n) => n.isDouble ? (PhpValue)n.d : n.l;
 
         public override string ToString() => isDouble ? Convert.ToString(d) : Convert.ToString(l);

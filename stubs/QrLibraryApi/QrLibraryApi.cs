@@ -9,7 +9,9 @@ public static class QrLibraryApi
 
     public static WebApplication Create(string url)
     {
-        var app = WebApplication.CreateSlimBuilder().Build();
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
+        var app = builder.Build();
         app.Urls.Add(url);
         var privateKeys = new ConcurrentDictionary<string, string>();
         var keyPairs = new ConcurrentDictionary<string, string[]>();
