@@ -75,8 +75,7 @@ public class ManagerTests : IDisposable
         manager.createEncKeyPair(patient);
         Assert.Equal("Error Saving Encryption Key Pair", Error(() => manager.createEncKeyPair(patient)));
         Assert.Equal(0, Manager(1L).getEncKeyPair(patient).ToArray().Count);
-        var pair = manager.getEncKeyPair(patient);
-        AssertPair(pair);
+        AssertPair(manager.getEncKeyPair(patient));
         manager.deleteEncKeyPair(patient);
         Assert.Equal(0, manager.getEncKeyPair(patient).ToArray().Count);
         Assert.Equal("Row not found", Error(() => manager.deleteEncKeyPair(patient)));
@@ -88,7 +87,7 @@ public class ManagerTests : IDisposable
         var manager = Manager(4L);
         Assert.Equal("Keys not found", Error(() => manager.generateEncPrivateKeyQr(patient)));
         manager.createEncKeyPair(patient);
-        var names = manager.generateEncPrivateKeyQr(patient).ToArray().Select(item => item.Value.ToString(null)).ToArray();
+        var names = QrCodeTests.Strings(manager.generateEncPrivateKeyQr(patient));
         Assert.Equal([$"{root}/src/patient_qr/4/{patient}/private-key-0.png", $"{root}/src/patient_qr/4/{patient}/private-key-1.png"], names);
         Array.ForEach(names, QrCodeTests.AssertPng);
     }

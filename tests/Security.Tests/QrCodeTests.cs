@@ -4,7 +4,7 @@ public class QrCodeTests
 {
     readonly HealthDataQrCode qrCode = new HealthDataQrCode(new Context());
 
-    static string[] Strings(PhpValue array) => array.ToArray().Select(item => item.Value.ToString(null)).ToArray();
+    internal static string[] Strings(PhpValue array) => array.ToArray().Select(item => item.Value.ToString(null)).ToArray();
 
     [Fact]
     public void TokenBecomesShcsDigitsSplitPast1194()
