@@ -9,7 +9,11 @@ using Pchp.Core;
 using Pchp.Library;
 
 var ctx = new Context { RootPath = Directory.GetCurrentDirectory() };
-ctx.Globals[new IntStringKey("fhir_qr_config")] = new PhpArray(1) { { new IntStringKey("API_URL"), Environment.GetEnvironmentVariable("API_URL") } };
+ctx.Globals[new IntStringKey("fhir_qr_config")] = new PhpArray(2)
+{
+    { new IntStringKey("API_URL"), Environment.GetEnvironmentVariable("API_URL") },
+    { new IntStringKey("JWT_SECRET"), Environment.GetEnvironmentVariable("JWT_SECRET") },
+};
 PhpValue Argument(string text) => text.StartsWith('[') ? JsonSerialization.json_decode(ctx, text) : text;
 
 try

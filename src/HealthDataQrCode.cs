@@ -92,7 +92,7 @@ public partial class HealthDataQrCode
             if ((len1 > 1L))
             {
                 {
-                    var chunks = Library.PCRE.preg_split("shcs:\\/\\/\\d\\/\\d\\/", GetItemValue(base_64_arr, (PhpValue)count, false).AsString(ctx), -1, 0);
+                    var chunks = Library.PCRE.preg_split("/shcs:\\/\\/\\d\\/\\d\\//", GetItemValue(base_64_arr, (PhpValue)count, false).AsString(ctx), -1, 0);
                     new_token1 = GetItemValue(chunks != null ? (PhpValue)chunks : PhpValue.False, (PhpValue)1L, false).GetValue();
                 }
                 new_token1 = new_token1.DeepCopy();

@@ -45,6 +45,10 @@ public partial class HealthDataToken
     {
         PassValue(ref data);
         PassValue(ref user_id);
+        PhpValue fhir_qr_config = (PhpValue)ctx.Globals.EnsureItemAlias(new IntStringKey("fhir_qr_config"));
+        var secret = GetItemValue(fhir_qr_config, (PhpValue)"JWT_SECRET", false).GetValue();
+        if (!secret.ToBoolean())
+            throw new Library.Spl.Exception("JWT secret is not set", 0L, null);
         ctx.ExpectTypeDeclared<Claims>();
         ctx.ExpectTypeDeclared<IssuerClaim>();
         ctx.ExpectTypeDeclared<SubjectClaim>();
@@ -63,7 +67,7 @@ public partial class HealthDataToken
         ctx.ExpectTypeDeclared<HS256Algorithm>();
         ctx.ExpectTypeDeclared<Header>();
         ctx.ExpectTypeDeclared<JWTParameter>();
-        return PhpValue.FromClass(JWT.signedFromClaims(ctx, claims, new HS256Algorithm(ctx, (PhpString)"secret"), new Header(ctx, new JWTParameter[] { new JWTParameter(ctx, (PhpString)"zip", (PhpValue)"DEF") })));
+        return PhpValue.FromClass(JWT.signedFromClaims(ctx, claims, new HS256Algorithm(ctx, Convert.ToPhpString(secret, ctx)), new Header(ctx, new JWTParameter[] { new JWTParameter(ctx, (PhpString)"zip", (PhpValue)"DEF") })));
     }
     public virtual PhpValue createJWSToken(PhpValue private_key, PhpValue content)
     {

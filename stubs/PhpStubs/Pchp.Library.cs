@@ -159,11 +159,14 @@ namespace Pchp.Library
         public static string base64_encode(Context ctx, PhpString data) => System.Convert.ToBase64String(data.ToBytes(ctx));
     }
 
-    // The pattern comes as its callers write it: a .NET regular expression without PHP's delimiters.
+    // As in PHP, the pattern stands between delimiters; a letter, digit or backslash is none, and the call fails.
     public static class PCRE
     {
-        public static PhpArray preg_split(string pattern, string subject, int limit, int flags) =>
-            new(new Regex(pattern).Split(subject, limit > 0 ? limit : int.MaxValue).Select(part => (PhpValue)part));
+        public static PhpArray preg_split(string pattern, string subject, int limit, int flags)
+        {
+            var end = pattern.Length > 0 && !char.IsLetterOrDigit(pattern[0]) && pattern[0] != '\\' ? pattern.LastIndexOf(pattern[0]) : 0;
+            return end == 0 ? null : new(new Regex(pattern[1..end]).Split(subject, limit > 0 ? limit : int.MaxValue).Select(part => (PhpValue)part));
+        }
     }
 
     public static class PhpMath

@@ -26,9 +26,11 @@ public class TokenTests
     [Fact]
     public void PemTokenIsHs256SignedWithTheClaims()
     {
+        Assert.Equal("JWT secret is not set", Assert.Throws<Pchp.Library.Spl.Exception>(() => token.createPEMToken("key data", "p-1")).Message);
+        ctx.Globals[new IntStringKey("fhir_qr_config")] = new PhpArray(1) { { new IntStringKey("JWT_SECRET"), "set key" } };
         var jwt = ((Sop.JWX.JWT.JWT)token.createPEMToken("key data", "p-1").Object).token();
         var parts = jwt.Split('.');
-        Assert.Equal(parts[2], Jose.Base64Url.Encode(HMACSHA256.HashData("secret"u8, Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]))));
+        Assert.Equal(parts[2], Jose.Base64Url.Encode(HMACSHA256.HashData("set key"u8, Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]))));
         Assert.Equal("{\"alg\":\"HS256\",\"zip\":\"DEF\"}", Encoding.UTF8.GetString(Jose.Base64Url.Decode(parts[0])));
         var claims = Json(parts[1]);
         Assert.Equal("Obtera QR Code Generator", claims.GetProperty("iss").GetString());
