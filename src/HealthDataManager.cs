@@ -1,4 +1,3 @@
-using System;
 using Pchp.Core;
 using Pchp.Library;
 

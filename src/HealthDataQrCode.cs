@@ -8,13 +8,11 @@ using Pchp.Core;
 using Pchp.Core.Utilities;
 using static Pchp.Core.Operators;
 using Library = Pchp.Library;
-using Exception = System.Exception;
 
 [PhpType(@"HealthDataQrCode", @"src/HealthDataQrCode.php")]
 public partial class HealthDataQrCode
 {
     protected readonly Context ctx;
-    internal PhpArray __statics;
 
     [PhpHidden]
     public HealthDataQrCode()

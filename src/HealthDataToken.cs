@@ -14,13 +14,11 @@ using Sop.JWX.JWT.Parameter;
 using Sop.JWX.Util;
 using static Pchp.Core.Operators;
 using Library = Pchp.Library;
-using Exception = System.Exception;
 
 [PhpType(@"HealthDataToken", @"src/HealthDataToken.php")]
 public partial class HealthDataToken
 {
     protected readonly Context ctx;
-    internal PhpArray __statics;
     private PhpValue qrcode_instance;
 
     [PhpHidden]
