@@ -393,12 +393,12 @@ public partial class HealthDataManager
                 {new Pchp.Core.IntStringKey ("emp_patient_id"), user_id.GetValue().DeepCopy()}
             };
             string json_string = JsonSerialization.json_encode(@__ctx, array);
-            PhpValue base64URLEncodedString = json_string != null ? (PhpValue) json_string : PhpValue.False;
+            PhpValue json_data = json_string != null ? (PhpValue) json_string : PhpValue.False;
             var path = (PhpValue)(PhpPath.dirname(@__ctx.RootPath + Operators.NormalizePath(@"/src/HealthDataManager.php")) + "/patient_qr" + "/" + institution.ToString(@__ctx) + "/" + user_id.ToString(@__ctx));
             this._setStorageDirectory((PhpValue)(path));
-            PhpString gzCompressedString = Zlib.gzdeflate(Pchp.Core.Convert.ToPhpString(base64URLEncodedString, @__ctx).ToBytes(@__ctx), -1);
-            PhpValue compressedBase64UrlEncodedString = !PhpString.IsNull(gzCompressedString) ? (PhpValue) gzCompressedString : PhpValue.False;
-            PhpValue qr = CallMethod(qrcode_instance, "base64UrlEncode", compressedBase64UrlEncodedString);
+            PhpString gzCompressedString = Zlib.gzdeflate(Pchp.Core.Convert.ToPhpString(json_data, @__ctx).ToBytes(@__ctx), -1);
+            PhpValue compressed_data = !PhpString.IsNull(gzCompressedString) ? (PhpValue) gzCompressedString : PhpValue.False;
+            PhpValue qr = CallMethod(qrcode_instance, "base64UrlEncode", compressed_data);
             PhpValue phpQrCode;
             phpQrCode = CallMethod(qrcode_instance, "generatePrivateKeyQRCode", qr, storage_path);
 

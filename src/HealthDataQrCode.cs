@@ -75,29 +75,29 @@ public partial class HealthDataQrCode
     public virtual PhpValue convertSHCSToToken(PhpValue base_64_arr)
     {
         PassValue(ref base_64_arr);
-        var len1 = Library.Variables.count(base_64_arr);
+        var len = Library.Variables.count(base_64_arr);
         var finaltoken = (PhpString)("");
         var count = 0L;
-        while ((count < len1))
+        while ((count < len))
         {
             var prefix = "shcs://";
-            PhpValue new_token1;
+            PhpValue new_token;
             {
                 var parts = Library.Strings.explode(prefix, GetItemValue(base_64_arr, (PhpValue)count, false).AsString(ctx), int.MaxValue);
-                new_token1 = GetItemValue(parts != null ? (PhpValue)parts : PhpValue.False, (PhpValue)1L, false).GetValue();
+                new_token = GetItemValue(parts != null ? (PhpValue)parts : PhpValue.False, (PhpValue)1L, false).GetValue();
             }
-            new_token1 = new_token1.DeepCopy();
-            if ((len1 > 1L))
+            new_token = new_token.DeepCopy();
+            if ((len > 1L))
             {
                 {
                     var chunks = Library.PCRE.preg_split("/shcs:\\/\\/\\d\\/\\d\\//", GetItemValue(base_64_arr, (PhpValue)count, false).AsString(ctx), -1, 0);
-                    new_token1 = GetItemValue(chunks != null ? (PhpValue)chunks : PhpValue.False, (PhpValue)1L, false).GetValue();
+                    new_token = GetItemValue(chunks != null ? (PhpValue)chunks : PhpValue.False, (PhpValue)1L, false).GetValue();
                 }
-                new_token1 = new_token1.DeepCopy();
+                new_token = new_token.DeepCopy();
             }
             var finaltoken_blob = new PhpString.Blob(2);
             finaltoken_blob.Add(finaltoken);
-            finaltoken_blob.Add(this._revertText(new_token1));
+            finaltoken_blob.Add(this._revertText(new_token));
             finaltoken = new PhpString(finaltoken_blob);
             count += 1;
         }
@@ -120,10 +120,10 @@ public partial class HealthDataQrCode
     {
         PassValue(ref id);
         var token_longbytes = 1194L;
-        var return_array = _getBase10format(id);
-        var len = Library.PhpMath.ceil((double)Library.StringsCore.strlen((PhpString)return_array) / token_longbytes);
+        var decimal_token = _getBase10format(id);
+        var len = Library.PhpMath.ceil((double)Library.StringsCore.strlen((PhpString)decimal_token) / token_longbytes);
         var result = PhpArray.NewEmpty();
-        Library.Standard.Arrays.array_push(EnsureArray(ref result), (PhpValue)string.Concat("shcs://", return_array));
+        Library.Standard.Arrays.array_push(EnsureArray(ref result), (PhpValue)string.Concat("shcs://", decimal_token));
         if ((len > 1d))
         {
             result = PhpArray.NewEmpty();
@@ -135,10 +135,10 @@ public partial class HealthDataQrCode
                 while ((a < (PhpNumber)len))
                 {
                     start = a * token_longbytes;
-                    end = ((a + 1L) * token_longbytes > (long)Library.StringsCore.strlen((PhpString)return_array))
-                        ? (PhpNumber)(long)Library.StringsCore.strlen((PhpString)return_array)
+                    end = ((a + 1L) * token_longbytes > (long)Library.StringsCore.strlen((PhpString)decimal_token))
+                        ? (PhpNumber)(long)Library.StringsCore.strlen((PhpString)decimal_token)
                         : (a + 1L) * token_longbytes;
-                    var chunk = Library.Strings.substr((PhpString)return_array, checked((int)(long)start), checked((int)(long)(end - start)));
+                    var chunk = Library.Strings.substr((PhpString)decimal_token, checked((int)(long)start), checked((int)(long)(end - start)));
                     var line = new PhpString.Blob(6);
                     line.Add("shcs://");
                     line.Add((a + 1L).ToString());
