@@ -73,7 +73,7 @@ public partial class HealthDataManager
             endpoint = Operators.GetItemValue(fhir_qr_config, (PhpValue)("API_URL"), false).GetValue().DeepCopy();
             institution = selected_institution.DeepCopy();
         }else { 
-            throw new Pchp.Library.Spl.Exception ((string)("Invalid hospital id"), (long)(0L), (Pchp.Library.Spl.Throwable)null);
+            throw new Pchp.Library.Spl.Exception ("Invalid hospital id", 0L, null);
         }
         return PhpValue.Null;
     }
@@ -81,12 +81,12 @@ public partial class HealthDataManager
     private PhpArray _generateJWSKeys()
     {
         PhpArray config = sigKeyConfig.DeepCopy();
-        PhpValue res = PhpValue.FromClass(Pchp.Library.OpenSSL.openssl_pkey_new((PhpArray) (config)));
+        PhpValue res = PhpValue.FromClass(Pchp.Library.OpenSSL.openssl_pkey_new(config));
         PhpAlias privateKey = new PhpAlias(PhpValue.Null);
         @__ctx.Call("openssl_pkey_export", res, PhpValue.Create(privateKey));
         PhpValue details = @__ctx.Call("openssl_pkey_get_details", res);
         PhpValue publicKey;
-        publicKey = (PhpValue)(Operators.GetItemValue(details, (PhpValue)("key"), false).GetValue().DeepCopy());
+        publicKey = Operators.GetItemValue(details, (PhpValue)("key"), false).GetValue().DeepCopy();
 
         PhpArray ks = new PhpArray (2){
             {new Pchp.Core.IntStringKey ("private_key"), privateKey.Value.GetValue().DeepCopy()},
@@ -99,12 +99,12 @@ public partial class HealthDataManager
     private PhpArray _generateJWEKeys()
     {
         PhpArray config = encKeyConfig.DeepCopy();
-        PhpValue res = PhpValue.FromClass(Pchp.Library.OpenSSL.openssl_pkey_new((PhpArray) (config)));
+        PhpValue res = PhpValue.FromClass(Pchp.Library.OpenSSL.openssl_pkey_new(config));
         PhpAlias privateKey = new PhpAlias(PhpValue.Null);
         @__ctx.Call("openssl_pkey_export", res, PhpValue.Create(privateKey));
         PhpValue details = @__ctx.Call("openssl_pkey_get_details", res);
         PhpValue publicKey;
-        publicKey = (PhpValue)(Operators.GetItemValue(details, (PhpValue)("key"), false).GetValue().DeepCopy());
+        publicKey = Operators.GetItemValue(details, (PhpValue)("key"), false).GetValue().DeepCopy();
 
         var ks = new PhpArray (2){
             {new Pchp.Core.IntStringKey ("private_key"), privateKey.Value.GetValue().DeepCopy()},
@@ -122,7 +122,7 @@ public partial class HealthDataManager
         {
             PhpDirectory.mkdir(@__ctx, path_.AsString(@__ctx), 511, true, null);
         }
-        storage_path = (PhpValue) (path_.DeepCopy());
+        storage_path = path_.DeepCopy();
     }
 
     PhpValue _fetchJWEKeys(PhpValue user_id, PhpValue request_type)
@@ -154,9 +154,7 @@ public partial class HealthDataManager
             return GetField(GetField(newData, "data"), "pem_list").GetValue().DeepCopy();
 
         }catch(GuzzleHttp.Exception.ServerException ex){
-            GuzzleHttp.Exception.BadResponseException badResponseException = (GuzzleHttp.Exception.BadResponseException)ex;
-
-            var response = PhpValue.FromClass(badResponseException.getResponse());
+            var response = PhpValue.FromClass(ex.getResponse());
 
             body_string = (PhpValue) (new PhpString (Pchp.Core.Convert.ToPhpString(((Psr.Http.Message.ResponseInterface)response.Object).getBody(), @__ctx)));
 
@@ -168,11 +166,11 @@ public partial class HealthDataManager
                 return PhpArray.NewEmpty ();
             } else if (keywordFound.ToBoolean())
             {
-                throw new Pchp.Library.Spl.Exception ((string)("Keys not found"), (long)(0L), (Pchp.Library.Spl.Throwable)null);
+                throw new Pchp.Library.Spl.Exception ("Keys not found", 0L, null);
             }
             else
             {
-                throw new Pchp.Library.Spl.Exception (GetField(error_msg, "message").ToString(@__ctx), (long)(0L), (Pchp.Library.Spl.Throwable)null);
+                throw new Pchp.Library.Spl.Exception (GetField(error_msg, "message").ToString(@__ctx), 0L, null);
             }
         }
     }
@@ -199,11 +197,11 @@ public partial class HealthDataManager
 
             if (!isValidKID.ToBoolean())
             {
-                throw new Pchp.Library.Spl.Exception(((string)("Invalid kid argument")), ((long)(0L)), (Pchp.Library.Spl.Throwable)null);
+                throw new Pchp.Library.Spl.Exception("Invalid kid argument", 0L, null);
             }
             else if (!isValidPEM.ToBoolean())
             {
-                throw new Pchp.Library.Spl.Exception(((string)("Invalid private pem argument")), ((long)(0L)), (Pchp.Library.Spl.Throwable)null);
+                throw new Pchp.Library.Spl.Exception("Invalid private pem argument", 0L, null);
             }
 
             PhpValue result = CallMethod(client, "request", "POST", (PhpValue)(this.endpoint.ToString(@__ctx) + "/qr-library/sig-private-key"), new PhpArray(1) {
@@ -227,15 +225,13 @@ public partial class HealthDataManager
             PhpValue newData = JsonSerialization.json_decode(@__ctx, Pchp.Core.Convert.ToPhpString(newBody, @__ctx));
 
         }catch(GuzzleHttp.Exception.ServerException ex){
-            GuzzleHttp.Exception.BadResponseException badResponseException = (GuzzleHttp.Exception.BadResponseException)ex;
-
-            var response = PhpValue.FromClass(badResponseException.getResponse());
+            var response = PhpValue.FromClass(ex.getResponse());
 
             PhpValue body_string = (PhpValue) (new PhpString (Pchp.Core.Convert.ToPhpString(((Psr.Http.Message.ResponseInterface)response.Object).getBody(), @__ctx)));
 
             PhpValue error_msg = JsonSerialization.json_decode(@__ctx, Pchp.Core.Convert.ToPhpString(body_string, @__ctx));
 
-            throw new Pchp.Library.Spl.Exception (GetField(error_msg, "message").ToString(@__ctx), (long)(0L), (Pchp.Library.Spl.Throwable) null);
+            throw new Pchp.Library.Spl.Exception (GetField(error_msg, "message").ToString(@__ctx), 0L, null);
         }
 
         return PhpValue.Null;
@@ -249,7 +245,7 @@ public partial class HealthDataManager
 
             if (!isValidKID.ToBoolean())
             {
-                throw new Pchp.Library.Spl.Exception(((string)("Invalid kid argument")), ((long)(0L)), (Pchp.Library.Spl.Throwable)null);
+                throw new Pchp.Library.Spl.Exception("Invalid kid argument", 0L, null);
             }
 
             PhpValue result = CallMethod(client, "request", "POST", (PhpValue)(this.endpoint.ToString(@__ctx) + "/qr-library/get-private-key"), new PhpArray(1) {
@@ -281,15 +277,13 @@ public partial class HealthDataManager
             return PhpArray.NewEmpty();
 
         }catch(GuzzleHttp.Exception.ServerException ex){
-            GuzzleHttp.Exception.BadResponseException badResponseException = (GuzzleHttp.Exception.BadResponseException)ex;
-
-            var response = PhpValue.FromClass(badResponseException.getResponse());
+            var response = PhpValue.FromClass(ex.getResponse());
 
             PhpValue body_string = (PhpValue) (new PhpString (Pchp.Core.Convert.ToPhpString(((Psr.Http.Message.ResponseInterface)response.Object).getBody(), @__ctx)));
 
             PhpValue error_msg = JsonSerialization.json_decode(@__ctx, Pchp.Core.Convert.ToPhpString(body_string, @__ctx));
 
-            throw new Pchp.Library.Spl.Exception (GetField(error_msg, "message").ToString(@__ctx), (long)(0L), (Pchp.Library.Spl.Throwable) null);
+            throw new Pchp.Library.Spl.Exception (GetField(error_msg, "message").ToString(@__ctx), 0L, null);
         }
     }
 
@@ -301,7 +295,7 @@ public partial class HealthDataManager
 
             if (!isValidKID.ToBoolean())
             {
-                throw new Pchp.Library.Spl.Exception(((string)("Invalid kid argument")), ((long)(0L)), (Pchp.Library.Spl.Throwable)null);
+                throw new Pchp.Library.Spl.Exception("Invalid kid argument", 0L, null);
             }
 
             PhpValue result = CallMethod(client, "request", "POST", (PhpValue)(this.endpoint.ToString(@__ctx) + "/qr-library/del-private-key"), new PhpArray(1) {
@@ -319,15 +313,13 @@ public partial class HealthDataManager
             return PhpValue.Null;
 
         }catch(GuzzleHttp.Exception.ServerException ex){
-            GuzzleHttp.Exception.BadResponseException badResponseException = (GuzzleHttp.Exception.BadResponseException)ex;
-
-            var response = PhpValue.FromClass(badResponseException.getResponse());
+            var response = PhpValue.FromClass(ex.getResponse());
 
             PhpValue body_string = (PhpValue) (new PhpString (Pchp.Core.Convert.ToPhpString(((Psr.Http.Message.ResponseInterface)response.Object).getBody(), @__ctx)));
 
             PhpValue error_msg = JsonSerialization.json_decode(@__ctx, Pchp.Core.Convert.ToPhpString(body_string, @__ctx));
 
-            throw new Pchp.Library.Spl.Exception (GetField(error_msg, "message").ToString(@__ctx), (long)(0L), (Pchp.Library.Spl.Throwable) null);
+            throw new Pchp.Library.Spl.Exception (GetField(error_msg, "message").ToString(@__ctx), 0L, null);
         }
     }
 
@@ -339,7 +331,7 @@ public partial class HealthDataManager
 
             if (!isValidUserID.ToBoolean())
             {
-                throw new Pchp.Library.Spl.Exception(((string)("Invalid patient id")), ((long)(0L)), (Pchp.Library.Spl.Throwable)null);
+                throw new Pchp.Library.Spl.Exception("Invalid patient id", 0L, null);
             }
 
             PhpArray ks = _generateJWEKeys();
@@ -371,7 +363,7 @@ public partial class HealthDataManager
             return PhpValue.Null;
 
         }catch(GuzzleHttp.Exception.ServerException){
-            throw new Pchp.Library.Spl.Exception ((string)("Error Saving Encryption Key Pair"), (long)(0L), (Pchp.Library.Spl.Throwable) null);
+            throw new Pchp.Library.Spl.Exception ("Error Saving Encryption Key Pair", 0L, null);
         }
     }
 
@@ -381,7 +373,7 @@ public partial class HealthDataManager
 
         if (!isValidUserID.ToBoolean())
         {
-            throw new Pchp.Library.Spl.Exception(((string)("Invalid patient id")), ((long)(0L)), (Pchp.Library.Spl.Throwable)null);
+            throw new Pchp.Library.Spl.Exception("Invalid patient id", 0L, null);
         }
 
         try
@@ -395,7 +387,7 @@ public partial class HealthDataManager
             string json_string = JsonSerialization.json_encode(@__ctx, array);
             PhpValue json_data = json_string != null ? (PhpValue) json_string : PhpValue.False;
             var path = (PhpValue)(PhpPath.dirname(@__ctx.RootPath + Operators.NormalizePath(@"/src/HealthDataManager.php")) + "/patient_qr" + "/" + institution.ToString(@__ctx) + "/" + user_id.ToString(@__ctx));
-            this._setStorageDirectory((PhpValue)(path));
+            this._setStorageDirectory(path);
             PhpString gzCompressedString = Zlib.gzdeflate(Pchp.Core.Convert.ToPhpString(json_data, @__ctx).ToBytes(@__ctx), -1);
             PhpValue compressed_data = !PhpString.IsNull(gzCompressedString) ? (PhpValue) gzCompressedString : PhpValue.False;
             PhpValue qr = CallMethod(qrcode_instance, "base64UrlEncode", compressed_data);
@@ -405,7 +397,7 @@ public partial class HealthDataManager
             return phpQrCode.DeepCopy();
 
         }catch(Pchp.Library.Spl.Exception ex){
-            throw new Pchp.Library.Spl.Exception ((string)(ex.getMessage()), (long)(0L), (Pchp.Library.Spl.Throwable) null);
+            throw new Pchp.Library.Spl.Exception (ex.getMessage(), 0L, null);
         }
     }
 
@@ -414,7 +406,7 @@ public partial class HealthDataManager
         PhpValue isValidUserID = CallMethod(this.validator_instance, "isValidUserID", user_id);
         if (!isValidUserID.ToBoolean())
         {
-            throw new Pchp.Library.Spl.Exception(((string)("Invalid patient id")), ((long)(0L)), (Pchp.Library.Spl.Throwable)null);
+            throw new Pchp.Library.Spl.Exception("Invalid patient id", 0L, null);
         }
 
         try
@@ -434,7 +426,7 @@ public partial class HealthDataManager
 
             return PhpArray.NewEmpty();
         }catch(Pchp.Library.Spl.Exception ex){
-            throw new Pchp.Library.Spl.Exception ((string)(ex.getMessage()), (long)(0L), (Pchp.Library.Spl.Throwable) null);
+            throw new Pchp.Library.Spl.Exception (ex.getMessage(), 0L, null);
         }
     }
 
@@ -471,7 +463,7 @@ public partial class HealthDataManager
 
             PhpValue error_msg = JsonSerialization.json_decode(@__ctx, Pchp.Core.Convert.ToPhpString(body_string, @__ctx));
 
-            throw new Pchp.Library.Spl.Exception (GetField(error_msg, "message").ToString(@__ctx), (long)(0L), (Pchp.Library.Spl.Throwable) null);
+            throw new Pchp.Library.Spl.Exception (GetField(error_msg, "message").ToString(@__ctx), 0L, null);
         }
     }
 

@@ -47,7 +47,7 @@ public partial class HealthDataQrCode
                 }
             }
         }
-        return (string)(convertId);
+        return convertId;
     }
     private PhpString _revertText(PhpValue text)
     {
@@ -70,7 +70,7 @@ public partial class HealthDataQrCode
                 i += 2L;
             }
         }
-        return (PhpString)(result);
+        return result;
     }
     public virtual PhpValue convertSHCSToToken(PhpValue base_64_arr)
     {
