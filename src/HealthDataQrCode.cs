@@ -29,7 +29,6 @@ public partial class HealthDataQrCode
         string convertId = "";
         PhpValue row;
         var number = PhpNumber.Default;
-        convertId = "";
         var source = Library.Strings.str_split(this.ctx, Convert.ToPhpString(id, this.ctx), 1);
         using (var enumerator = source.GetForeachEnumerator(false))
         {

@@ -107,7 +107,7 @@ public partial class HealthDataToken
         final_blob.Add(".");
         final_blob.Add(fin, ctx);
         var final_result = new PhpString(final_blob);
-        return (PhpValue)(final_result);
+        return final_result;
     }
     public virtual PhpValue createJWEToken(PhpValue public_key, PhpValue content)
     {
