@@ -27,15 +27,15 @@ public partial class HealthDataQrCode
     {
         PassValue(ref id);
         string convertId = "";
-        PhpValue row;
+        PhpValue character;
         var number = PhpNumber.Default;
         var source = Library.Strings.str_split(this.ctx, Convert.ToPhpString(id, this.ctx), 1);
         using (var enumerator = source.GetForeachEnumerator(false))
         {
             while (enumerator.MoveNext())
             {
-                row = enumerator.CurrentValue.GetValue();
-                number = ((long)Library.Strings.ord(Convert.ToPhpString(row, this.ctx)) - 45L);
+                character = enumerator.CurrentValue.GetValue();
+                number = ((long)Library.Strings.ord(Convert.ToPhpString(character, this.ctx)) - 45L);
                 if ((number < (PhpNumber)10L))
                 {
                     convertId = convertId + "0" + number.ToString();
